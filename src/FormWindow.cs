@@ -1,0 +1,37 @@
+using System;
+using System.Windows.Forms;
+
+namespace IRC
+{
+    /// <summary>
+    /// One view (console, channel or query) shown as an MDI child of MainForm. Its name is the
+    /// view key that WindowControl looks it up by.
+    /// </summary>
+    public class FormWindow : Form
+    {
+        // True while the view's server connection, or its channel membership, is up.
+        public bool			isActive;
+        public bool			isFlashing;
+
+        public FormWindow(string _Name, MainForm _mainForm)
+        {
+            this.Name		    = _Name;
+            this.Font		    = _mainForm.Font;
+            this.ShowInTaskbar	= false;
+        }
+
+        /// <summary>
+        /// The AcceptButton is MainForm's SendButton. Mono makes a form's AcceptButton its active
+        /// control before clicking it, which fails for a button of another form, so Enter clicks
+        /// it directly.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData == Keys.Enter && this.AcceptButton != null) {
+                this.AcceptButton.PerformClick();
+                return true;
+            }
+            return base.ProcessDialogKey(keyData);
+        }
+    }
+}

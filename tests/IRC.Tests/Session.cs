@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using IRC;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IRC.Tests
+{
+    /// <summary>
+    /// A MainForm running on its own UI thread, connected to an IRC server that the test plays
+    /// on a loopback port. The client is registered as "me" when the constructor returns.
+    /// </summary>
+    public class Session : IDisposable
+    {
+        public MainForm Form;
+        public const string Server = "localhost";
+        private TcpListener listener;
+        private TcpClient client;
+        private StreamWriter writer;
+        private BlockingCollection<string> received = new BlockingCollection<string>();
+        private Thread uiThread;
+
+        public Session(bool _UseTabs, bool _ShowTopic = true)
+        {
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            ManualResetEvent loaded = new ManualResetEvent(false);
+            uiThread = new Thread(delegate() {
+                Form = new MainForm();
+                Form.Server = Server;
+                Form.Port = port;
+                Form.Nick = "me";
+                Form.UseTabs = _UseTabs;
+                Form.ShowTopic = _ShowTopic;
+                Form.Shown += delegate { loaded.Set(); };
+                Application.Run(Form);
+            });
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.IsBackground = true;
+            uiThread.Start();
+            Assert.True(loaded.WaitOne(20000), "the main window did not open");
+
+            Task<TcpClient> accept = listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(10000), "the client did not connect");
+            client = accept.Result;
+            writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
+            writer.NewLine = "\r\n";
+            writer.AutoFlush = true;
+            StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+            Thread readerThread = new Thread(delegate() {
+                try {
+                    string line;
+                    while ((line = reader.ReadLine()) != null) {
+                        received.Add(line);
+                    }
+                } catch (Exception) {
+                }
+                received.Add(null);
+            });
+            readerThread.IsBackground = true;
+            readerThread.Start();
+
+            Assert.Equal("NICK me", Next());
+            Assert.Equal("USER me 0 * :me", Next());
+            Send(":irc.test 001 me :Welcome to the test network me!me@localhost");
+            WaitFor(() => Console().Contains("Welcome to the test network"));
+        }
+
+        /// <summary>The next line the client sent, or null when the connection closed.</summary>
+        public string Next()
+        {
+            string line;
+            Assert.True(received.TryTake(out line, 10000), "the client sent nothing");
+            return line;
+        }
+
+        /// <summary>Skips the client's lines up to one that starts with _Start.</summary>
+        public string Expect(string _Start)
+        {
+            string line;
+            while ((line = Next()) != null) {
+                if (line.StartsWith(_Start)) {
+                    return line;
+                }
+            }
+            throw new Xunit.Sdk.XunitException("connection closed before " + _Start);
+        }
+
+        /// <summary>
+        /// Asserts that the client sent nothing since the last line read, by sending a marker
+        /// command through the client and reading it as the next line.
+        /// </summary>
+        public void ExpectNothingSent()
+        {
+            Ui(() => Form.ParseOutput("/marker", Server));
+            Assert.Equal("MARKER", Next());
+        }
+
+        public void Send(string _Line)
+        {
+            writer.WriteLine(_Line);
+        }
+
+        public void CloseConnection()
+        {
+            client.Close();
+        }
+
+        public T Ui<T>(Func<T> _Function)
+        {
+            return (T)Form.Invoke(_Function);
+        }
+
+        public void Ui(Action _Action)
+        {
+            Form.Invoke(_Action);
+        }
+
+        public void WaitFor(Func<bool> _Condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (!Ui(_Condition)) {
+                Assert.True(DateTime.Now < end, "timed out waiting for the window");
+                Thread.Sleep(20);
+            }
+        }
+
+        public WindowControl Views
+        {
+            get { return Form.windowControl; }
+        }
+
+        /// <summary>The text of a view's message box.</summary>
+        public string Text(string _View)
+        {
+            return Ui(() => Views.GetRichTextBox(_View) == null ? null : Views.GetRichTextBox(_View).Text);
+        }
+
+        public string Console()
+        {
+            return Text(Server);
+        }
+
+        /// <summary>Joins a channel as the server would confirm it, with users and a topic.</summary>
+        public void Join(string _Channel, string _Names, string _Topic)
+        {
+            Ui(() => Form.ParseOutput("/join " + _Channel, Server));
+            Assert.Equal("JOIN " + _Channel, Expect("JOIN"));
+            Send(":me!me@localhost JOIN :" + _Channel);
+            Assert.Equal("MODE " + _Channel, Next());
+            Assert.Equal("WHO " + _Channel, Next());
+            Send(":irc.test 353 me = " + _Channel + " :" + _Names);
+            Send(":irc.test 332 me " + _Channel + " :" + _Topic);
+            Send(":irc.test 324 me " + _Channel + " +nt");
+            string view = _Channel.ToLower() + "¦" + Server;
+            WaitFor(() => Form.Channel(view) != null && Form.Channel(view).OnlyOpsSetTopic);
+        }
+
+        public void Dispose()
+        {
+            try {
+                if (!Form.IsDisposed) {
+                    Form.BeginInvoke(new Action(Application.ExitThread));
+                }
+            } catch (Exception) {
+            }
+            uiThread.Join(10000);
+            if (client != null) {
+                client.Close();
+            }
+            listener.Stop();
+        }
+    }
+}
