@@ -68,6 +68,7 @@ namespace IRC
         public Button			SendButton;
         private MenuItem		menuUseTabs;
         private MenuItem		menuShowTopic;
+        private bool			isClosing;
 
         public MainForm()
         {
@@ -142,16 +143,45 @@ namespace IRC
         }
 
         /// <summary>
-        /// Mono does not size an AutoSize label that a ToolStripControlHost holds, so the window
-        /// buttons are sized to their text and border here, whenever they change.
+        /// Closing the last view disposes the main form from the view's Disposed handler, while
+        /// disposing the main form disposes the views: the second call is left out.
+        /// </summary>
+        protected override void Dispose(bool _Disposing)
+        {
+            if (!this.isClosing) {
+                this.isClosing = true;
+                base.Dispose(_Disposing);
+            }
+        }
+
+        /// <summary>
+        /// Mono neither sizes an AutoSize label that a ToolStripControlHost holds nor moves it
+        /// with its host, so the window buttons are sized to their text and border, and placed on
+        /// their hosts, here.
         /// </summary>
         private void ToolStrip_ItemAdded(object Sender, ToolStripItemEventArgs e)
         {
-            Control labelIndex = ((ToolStripControlHost)e.Item).Control;
-            labelIndex.Size = labelIndex.PreferredSize;
-            labelIndex.Invalidated += delegate(object sender, InvalidateEventArgs args) {
-                labelIndex.Size = labelIndex.PreferredSize;
+            ToolStripControlHost hostIndex = (ToolStripControlHost)e.Item;
+            this.PlaceButton(hostIndex);
+            hostIndex.LocationChanged += delegate(object sender, EventArgs args) {
+                this.PlaceButton(hostIndex);
             };
+            hostIndex.Control.Invalidated += delegate(object sender, InvalidateEventArgs args) {
+                this.PlaceButton(hostIndex);
+            };
+        }
+
+        private void PlaceButton(ToolStripControlHost _Host)
+        {
+            Control labelIndex = _Host.Control;
+            if (labelIndex.Size != labelIndex.PreferredSize) {
+                labelIndex.Size = labelIndex.PreferredSize;
+                this.toolStrip1.PerformLayout();
+            }
+            Point location = new Point(_Host.Bounds.X, _Host.Bounds.Y + (_Host.Bounds.Height - labelIndex.Height) / 2);
+            if (labelIndex.Location != location) {
+                labelIndex.Location = location;
+            }
         }
 
         /// <summary>
@@ -629,6 +659,13 @@ namespace IRC
                         string titleIndex = this.windowControl.GetWindowText(queryIndex).Trim();
                         k = titleIndex.IndexOf(" - ");
                         this.windowControl.SetWindowName(queryIndex, newQuery);
+                        // In tab mode SetWindowName renames only the page, so the buffers follow here.
+                        if (this.UseTabs && newQuery != queryIndex) {
+                            this.Messages[newQuery] = this.Messages[queryIndex];
+                            this.Messages.Remove(queryIndex);
+                            this.History[newQuery] = this.History[queryIndex];
+                            this.History.Remove(queryIndex);
+                        }
                         this.windowControl.SetWindowText(newQuery, newNick + ((k > -1) ? titleIndex.Substring(k) : ""), true);
                         this.Print(newQuery, "* " + nick + " is now known as " + newNick);
                     }
@@ -661,7 +698,13 @@ namespace IRC
                     string queryView = "!" + nick.ToLower() + "¦" + _Server;
                     // A message opens the query; a notice or CTCP request shows there only if it is open.
                     if (command == "PRIVMSG" && (ctcp == null || ctcp.StartsWith("ACTION ")) && !this.windowControl.CheckWindow(queryView)) {
+                        string selectedView = this.windowControl.GetSelectedWindow();
                         this.windowControl.AddWindow("!" + nick, _Server, this.UseTabs, false);
+                        // Mono keeps the selected index, not the selected page, when a tab is
+                        // inserted before it, so the view that had the focus is selected again.
+                        if (selectedView != null) {
+                            this.windowControl.SetSelectedWindow(selectedView);
+                        }
                         if (!this.UseTabs && this.ShowTopic == false) {
                             this.windowControl.SetWindowText(queryView, nick + " - " + identHost, false);
                         } else {
@@ -726,12 +769,13 @@ namespace IRC
         private void Menu_UseTabs(object Sender, EventArgs e)
         {
             bool useTabs = !this.UseTabs;
+            // The window buttons are sized only while they are visible.
+            this.toolStripContainer1.Visible = !useTabs;
             // ChangeInterface reads the old views through the current mode, so UseTabs may change
             // only after it.
             this.windowControl.ChangeInterface(useTabs);
             this.UseTabs = useTabs;
             this.menuUseTabs.Checked = useTabs;
-            this.toolStripContainer1.Visible = !useTabs;
             if (!useTabs && this.ShowTopic == false) {
                 this.windowControl.ConvertTopic(false);
             }
