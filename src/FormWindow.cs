@@ -21,6 +21,18 @@ namespace IRC
         }
 
         /// <summary>
+        /// Mono repaints an MDI child's title bar only when the window's size changes.
+        /// </summary>
+        protected override void OnTextChanged(EventArgs e)
+        {
+            base.OnTextChanged(e);
+            if (this.IsMdiChild && this.IsHandleCreated && this.WindowState == FormWindowState.Normal) {
+                this.Width += 1;
+                this.Width -= 1;
+            }
+        }
+
+        /// <summary>
         /// The AcceptButton is MainForm's SendButton. Mono makes a form's AcceptButton its active
         /// control before clicking it, which fails for a button of another form, so Enter clicks
         /// it directly.

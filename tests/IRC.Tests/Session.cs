@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -28,7 +29,7 @@ namespace IRC.Tests
         private BlockingCollection<string> received = new BlockingCollection<string>();
         private Thread uiThread;
 
-        public Session(bool _UseTabs, bool _ShowTopic = true)
+        public Session(bool _UseTabs, bool _ShowTopic = true, Action<MainForm> _Setup = null)
         {
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -41,6 +42,9 @@ namespace IRC.Tests
                 Form.Nick = "me";
                 Form.UseTabs = _UseTabs;
                 Form.ShowTopic = _ShowTopic;
+                if (_Setup != null) {
+                    _Setup(Form);
+                }
                 Form.Shown += delegate { loaded.Set(); };
                 Application.Run(Form);
             });
@@ -105,6 +109,12 @@ namespace IRC.Tests
             Assert.Equal("MARKER", Next());
         }
 
+        /// <summary>Waits until the main form is gone and its UI thread has ended.</summary>
+        public bool Ended()
+        {
+            return uiThread.Join(10000);
+        }
+
         public void Send(string _Line)
         {
             writer.WriteLine(_Line);
@@ -132,6 +142,50 @@ namespace IRC.Tests
                 Assert.True(DateTime.Now < end, "timed out waiting for the window");
                 Thread.Sleep(20);
             }
+        }
+
+        /// <summary>Calls a protected On... method of a control, as the control does for its event.</summary>
+        public void Raise(object _Control, string _Method, EventArgs _Args)
+        {
+            Ui(() => _Control.GetType().GetMethod(_Method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_Control, new object[] {_Args}));
+        }
+
+        /// <summary>A context menu item by its path of texts, e.g. "Info", "Whois".</summary>
+        public MenuItem Item(Menu _Menu, params string[] _Path)
+        {
+            return Ui(() => {
+                Menu menuIndex = _Menu;
+                foreach (string text in _Path) {
+                    MenuItem found = null;
+                    foreach (MenuItem item in menuIndex.MenuItems) {
+                        if (item.Text == text) {
+                            found = item;
+                        }
+                    }
+                    Assert.True(found != null, "no menu item " + text);
+                    menuIndex = found;
+                }
+                return (MenuItem)menuIndex;
+            });
+        }
+
+        /// <summary>Types a line into a view's input box and presses Enter.</summary>
+        public void Type(string _View, string _Text)
+        {
+            Ui(() => {
+                Views.GetInputTextBox(_View).Text = _Text;
+                Form.SendButton.PerformClick();
+            });
+        }
+
+        public string[] Users(string _View)
+        {
+            return Ui(() => {
+                ListBox listBoxIndex = Views.GetListBox(_View);
+                string[] users = new string[listBoxIndex.Items.Count];
+                listBoxIndex.Items.CopyTo(users, 0);
+                return users;
+            });
         }
 
         public WindowControl Views
@@ -168,7 +222,7 @@ namespace IRC.Tests
         public void Dispose()
         {
             try {
-                if (!Form.IsDisposed) {
+                if (!Form.IsDisposed && uiThread.IsAlive) {
                     Form.BeginInvoke(new Action(Application.ExitThread));
                 }
             } catch (Exception) {
