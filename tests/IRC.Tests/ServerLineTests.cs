@@ -150,7 +150,7 @@ namespace IRC.Tests
             using (Session session = new Session(false)) {
                 session.Join("#test", "@me", "t");
                 session.Send("ERROR :Closing link");
-                session.CloseConnection();
+                session.Irc.Dispose();
                 session.WaitFor(() => session.Console().Contains("Connection closed"));
                 Assert.Contains("ERROR :Closing link", session.Console());
                 Assert.False(session.Ui(() => session.Form.serverControl.IsConnected(Session.Server)));

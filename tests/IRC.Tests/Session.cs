@@ -1,12 +1,6 @@
 using System;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Net;
 using System.Reflection;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using IRC;
 using Xunit;
@@ -23,22 +17,16 @@ namespace IRC.Tests
     {
         public MainForm Form;
         public const string Server = "localhost";
-        private TcpListener listener;
-        private TcpClient client;
-        private StreamWriter writer;
-        private BlockingCollection<string> received = new BlockingCollection<string>();
+        public FakeServer Irc = new FakeServer();
         private Thread uiThread;
 
         public Session(bool _UseTabs, bool _ShowTopic = true, Action<MainForm> _Setup = null)
         {
-            listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             ManualResetEvent loaded = new ManualResetEvent(false);
             uiThread = new Thread(delegate() {
                 Form = new MainForm();
                 Form.Server = Server;
-                Form.Port = port;
+                Form.Port = Irc.Port;
                 Form.Nick = "me";
                 Form.UseTabs = _UseTabs;
                 Form.ShowTopic = _ShowTopic;
@@ -52,51 +40,23 @@ namespace IRC.Tests
             uiThread.IsBackground = true;
             uiThread.Start();
             Assert.True(loaded.WaitOne(20000), "the main window did not open");
-
-            Task<TcpClient> accept = listener.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(10000), "the client did not connect");
-            client = accept.Result;
-            writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
-            writer.NewLine = "\r\n";
-            writer.AutoFlush = true;
-            StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8);
-            Thread readerThread = new Thread(delegate() {
-                try {
-                    string line;
-                    while ((line = reader.ReadLine()) != null) {
-                        received.Add(line);
-                    }
-                } catch (Exception) {
-                }
-                received.Add(null);
-            });
-            readerThread.IsBackground = true;
-            readerThread.Start();
-
-            Assert.Equal("NICK me", Next());
-            Assert.Equal("USER me 0 * :me", Next());
-            Send(":irc.test 001 me :Welcome to the test network me!me@localhost");
+            Irc.Accept("me");
             WaitFor(() => Console().Contains("Welcome to the test network"));
         }
 
-        /// <summary>The next line the client sent, or null when the connection closed.</summary>
         public string Next()
         {
-            string line;
-            Assert.True(received.TryTake(out line, 10000), "the client sent nothing");
-            return line;
+            return Irc.Next();
         }
 
-        /// <summary>Skips the client's lines up to one that starts with _Start.</summary>
         public string Expect(string _Start)
         {
-            string line;
-            while ((line = Next()) != null) {
-                if (line.StartsWith(_Start)) {
-                    return line;
-                }
-            }
-            throw new Xunit.Sdk.XunitException("connection closed before " + _Start);
+            return Irc.Expect(_Start);
+        }
+
+        public void Send(string _Line)
+        {
+            Irc.Send(_Line);
         }
 
         /// <summary>
@@ -115,15 +75,6 @@ namespace IRC.Tests
             return uiThread.Join(10000);
         }
 
-        public void Send(string _Line)
-        {
-            writer.WriteLine(_Line);
-        }
-
-        public void CloseConnection()
-        {
-            client.Close();
-        }
 
         public T Ui<T>(Func<T> _Function)
         {
@@ -169,10 +120,11 @@ namespace IRC.Tests
             });
         }
 
-        /// <summary>Types a line into a view's input box and presses Enter.</summary>
+        /// <summary>Selects a view, types a line into its input box and presses Enter.</summary>
         public void Type(string _View, string _Text)
         {
             Ui(() => {
+                Views.SetSelectedWindow(_View);
                 Views.GetInputTextBox(_View).Text = _Text;
                 Form.SendButton.PerformClick();
             });
@@ -228,10 +180,7 @@ namespace IRC.Tests
             } catch (Exception) {
             }
             uiThread.Join(10000);
-            if (client != null) {
-                client.Close();
-            }
-            listener.Stop();
+            Irc.Dispose();
         }
     }
 }
