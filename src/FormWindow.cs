@@ -21,6 +21,26 @@ namespace IRC
         }
 
         /// <summary>
+        /// Mono leaves its MDI handlers on a window that Dock/Undock takes out of MainForm, and
+        /// they fail on the window's moves and resizes. Those failures are let pass.
+        /// </summary>
+        protected override void OnLocationChanged(EventArgs e)
+        {
+            try {
+                base.OnLocationChanged(e);
+            } catch (NullReferenceException) when (!this.IsMdiChild) {
+            }
+        }
+
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            try {
+                base.OnSizeChanged(e);
+            } catch (NullReferenceException) when (!this.IsMdiChild) {
+            }
+        }
+
+        /// <summary>
         /// Mono repaints an MDI child's title bar only when the window's size changes.
         /// </summary>
         protected override void OnTextChanged(EventArgs e)

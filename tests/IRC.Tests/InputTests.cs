@@ -34,6 +34,22 @@ namespace IRC.Tests
         }
 
         [Fact]
+        public void EnterAfterEditingTheTopicBoxSetsTheTopic()
+        {
+            using (Session session = new Session(true)) {
+                session.Join("#test", "@me bob", "Old topic");
+                Assert.False(session.Ui(() => session.Views.GetTopicTextBox(Chan).Modified));
+                session.Ui(() => {
+                    TextBox topic = session.Views.GetTopicTextBox(Chan);
+                    topic.Text = "New topic";
+                    topic.Modified = true;
+                });
+                session.Type(Chan, "");
+                Assert.Equal("TOPIC #test :New topic", session.Next());
+            }
+        }
+
+        [Fact]
         public void UserListMenuRunsItsCommandOnTheSelectedNick()
         {
             using (Session session = new Session(true)) {

@@ -1,0 +1,131 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace IRC.Tests
+{
+    public class CloseAndClickTests
+    {
+        const string Chan = "#test¦localhost";
+        const string Query = "!bob¦localhost";
+
+        static void CloseTab(Session _Session, string _View)
+        {
+            _Session.Ui(() => _Session.Views.SetSelectedWindow(_View));
+            Menu tabMenu = _Session.Ui(() => (Menu)_Session.Form.panel2.Controls[0].ContextMenu);
+            _Session.Ui(() => _Session.Item(tabMenu, "Close Tab").PerformClick());
+        }
+
+        [Fact]
+        public void CloseTabPartsAChannelAndDropsAQuery()
+        {
+            using (Session session = new Session(true)) {
+                session.Join("#test", "@me", "t");
+                session.Send(":bob!~b@h PRIVMSG me :hi");
+                session.WaitFor(() => session.Views.CheckWindow(Query));
+                CloseTab(session, Query);
+                Assert.False(session.Ui(() => session.Views.CheckWindow(Query)));
+                CloseTab(session, Chan);
+                Assert.Equal("PART #test :Closing window", session.Next());
+                Assert.False(session.Ui(() => session.Views.CheckWindow(Chan)));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ClosingTheLastConsoleQuitsAndEndsTheProgram(bool _UseTabs)
+        {
+            using (Session session = new Session(_UseTabs, true, form => form.DefaultQuitMsg = "Bye now")) {
+                if (_UseTabs) {
+                    CloseTab(session, Session.Server);
+                } else {
+                    Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
+                    session.Ui(() => session.Item(menu, "Close").PerformClick());
+                }
+                Assert.Equal("QUIT :Bye now", session.Next());
+                Assert.True(session.Ended());
+            }
+        }
+
+        [Fact]
+        public void ClosingAChannelWindowForgetsItsStateAndPartsOnlyWhileJoined()
+        {
+            using (Session session = new Session(false)) {
+                session.Join("#test", "@me", "t");
+                session.Join("#kicked", "@me", "t");
+                session.Send(":op!~o@h KICK #kicked me :out");
+                session.WaitFor(() => !session.Views.IsActive("#kicked¦localhost"));
+                foreach (string view in new string[] {"#kicked¦localhost", Chan}) {
+                    Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(view).ContextMenu);
+                    session.Ui(() => session.Item(menu, "Close").PerformClick());
+                }
+                Assert.Equal("PART #test :Closing window", session.Next());
+                foreach (string view in new string[] {"#kicked¦localhost", Chan}) {
+                    Assert.False(session.Ui(() => session.Form.History.ContainsKey(view) || session.Form.Messages.ContainsKey(view)
+                        || session.Form.Channels.ContainsKey(view) || session.Form.toolStrip1.Items.ContainsKey(view) || session.Views.CheckWindow(view)));
+                }
+            }
+        }
+
+        [Fact]
+        public void ConsolePingShowsThePongAndDisconnectQuits()
+        {
+            using (Session session = new Session(true)) {
+                Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
+                session.Ui(() => session.Item(menu, "Ping").PerformClick());
+                string ping = session.Next();
+                Assert.StartsWith("PING ", ping);
+                session.Send(":irc.test PONG irc.test :" + ping.Substring(5));
+                session.WaitFor(() => session.Console().Contains("PONG irc.test :" + ping.Substring(5)));
+
+                session.Ui(() => session.Item(menu, "Disconnect").PerformClick());
+                Assert.Equal("QUIT :Leaving", session.Next());
+                Assert.False(session.Ui(() => session.Form.serverControl.IsConnected(Session.Server)));
+                session.Irc.Dispose();
+                session.WaitFor(() => session.Console().Contains("Connection closed"));
+            }
+        }
+
+        [Fact]
+        public void LinksOpenInTheConfiguredBrowserWhenTheyAreWebLinks()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "irc-links-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string browser = Path.Combine(folder, "browser.sh");
+            string opened = Path.Combine(folder, "opened.txt");
+            File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" >> " + opened + "\n");
+            Process.Start("chmod", "+x " + browser).WaitForExit();
+            try {
+                using (Session session = new Session(true, true, form => { form.OpenLinksDefault = false; form.LinksBrowser = browser; })) {
+                    RichTextBox box = session.Ui(() => session.Views.GetRichTextBox(Session.Server));
+                    session.Raise(box, "OnLinkClicked", new LinkClickedEventArgs("javascript:alert(1)"));
+                    session.Raise(box, "OnLinkClicked", new LinkClickedEventArgs("www.example.org/a\"b"));
+                    DateTime end = DateTime.Now.AddSeconds(10);
+                    while (!File.Exists(opened) && DateTime.Now < end) {
+                        System.Threading.Thread.Sleep(50);
+                    }
+                    System.Threading.Thread.Sleep(200);
+                    Assert.Equal("http://www.example.org/a%22b\n", File.ReadAllText(opened));
+                }
+            } finally {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void ClickOnAChannelNameJoinsIt()
+        {
+            using (Session session = new Session(true)) {
+                session.Send(":bob!~b@h NOTICE me :come to #other: now");
+                session.WaitFor(() => session.Console().Contains("#other"));
+                RichTextBox box = session.Ui(() => session.Views.GetRichTextBox(Session.Server));
+                session.Ui(() => box.SelectionStart = box.Text.IndexOf("#other") + 2);
+                session.Raise(box, "OnClick", EventArgs.Empty);
+                Assert.Equal("JOIN #other", session.Next());
+            }
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Windows.Forms;
+using Xunit;
+
+namespace IRC.Tests
+{
+    public class InterfaceTests
+    {
+        const string ChanA = "#a¦localhost";
+        const string ChanB = "#b¦localhost";
+        const string Query = "!bob¦localhost";
+
+        static void ClickViewMenu(Session _Session, string _Text)
+        {
+            MenuItem item = _Session.Item(_Session.Ui(() => (Menu)_Session.Form.Menu), "View", _Text);
+            _Session.Ui(() => item.PerformClick());
+        }
+
+        static void AssertViewsKept(Session _Session)
+        {
+            WindowControl views = _Session.Views;
+            Assert.Equal(4, _Session.Ui(() => views.GetWindowCount()));
+            Assert.Equal(new string[] {"@me", "bob"}, _Session.Users(ChanA));
+            Assert.Equal(new string[] {"@me", "carol"}, _Session.Users(ChanB));
+            Assert.Equal("Topic A", _Session.Ui(() => views.GetTopicTextBox(ChanA).Text));
+            Assert.Equal("Topic B", _Session.Ui(() => views.GetTopicTextBox(ChanB).Text));
+            Assert.Equal("~bob@bobhost", _Session.Ui(() => views.GetTopicTextBox(Query).Text));
+            Assert.Contains("<bob> in a", _Session.Text(ChanA));
+            Assert.Contains("<bob> private", _Session.Text(Query));
+            Assert.Contains("Welcome to the test network", _Session.Console());
+            Assert.Equal(ChanB, _Session.Ui(() => views.GetSelectedWindow()));
+        }
+
+        [Fact]
+        public void SwitchingTabsAndWindowsKeepsEveryView()
+        {
+            using (Session session = new Session(true)) {
+                session.Join("#a", "@me bob", "Topic A");
+                session.Send(":bob!~bob@bobhost PRIVMSG #a :in a");
+                session.Send(":bob!~bob@bobhost PRIVMSG me :private");
+                session.Join("#b", "@me carol", "Topic B");
+                session.WaitFor(() => session.Views.CheckWindow(Query));
+
+                ClickViewMenu(session, "Use Tabs");
+                Assert.False(session.Form.UseTabs);
+                Assert.True(session.Ui(() => session.Form.IsMdiContainer));
+                AssertViewsKept(session);
+                Assert.Equal("Server - me", session.Ui(() => session.Views.GetWindowText(Session.Server)));
+                // The window buttons work on the rebuilt windows.
+                Control button = session.Ui(() => ((ToolStripControlHost)session.Form.toolStrip1.Items[ChanA]).Control);
+                session.Raise(button, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0));
+                Assert.Equal(ChanA, session.Ui(() => session.Views.GetSelectedWindow()));
+                session.Ui(() => session.Views.SetSelectedWindow(ChanB));
+
+                ClickViewMenu(session, "Use Tabs");
+                Assert.True(session.Form.UseTabs);
+                Assert.False(session.Ui(() => session.Form.toolStripContainer1.Visible));
+                AssertViewsKept(session);
+                Assert.Equal(" Server", session.Ui(() => session.Views.GetWindowText(Session.Server)));
+                Menu tabMenu = session.Ui(() => (Menu)session.Form.panel2.Controls[0].ContextMenu);
+                session.Ui(() => session.Item(tabMenu, "Close Tab").PerformClick());
+                Assert.Equal("PART #b :Closing window", session.Expect("PART"));
+            }
+        }
+
+        [Fact]
+        public void ShowTopicMovesTopicsBetweenTitleAndBox()
+        {
+            using (Session session = new Session(false)) {
+                session.Join("#a", "@me bob", "Topic A");
+                session.Send(":bob!~bob@bobhost PRIVMSG me :private");
+                session.WaitFor(() => session.Views.CheckWindow(Query));
+
+                ClickViewMenu(session, "Show Topic");
+                Assert.False(session.Form.ShowTopic);
+                Assert.Equal("#a - Topic A", session.Ui(() => session.Views.GetWindowText(ChanA)));
+                Assert.Equal("bob - ~bob@bobhost", session.Ui(() => session.Views.GetWindowText(Query)));
+                Assert.False(session.Ui(() => session.Views.GetTopicTextBox(ChanA).Visible));
+
+                ClickViewMenu(session, "Show Topic");
+                Assert.Equal("#a", session.Ui(() => session.Views.GetWindowText(ChanA)));
+                Assert.Equal("Topic A", session.Ui(() => session.Views.GetTopicTextBox(ChanA).Text));
+                Assert.True(session.Ui(() => session.Views.GetTopicTextBox(ChanA).Visible));
+            }
+        }
+
+        [Fact]
+        public void WindowMenuActsOnItsWindow()
+        {
+            using (Session session = new Session(false)) {
+                session.Join("#a", "@me bob", "Topic A");
+                Menu menu = session.Ui(() => ((ToolStripControlHost)session.Form.toolStrip1.Items[ChanA]).Control.ContextMenu);
+                FormWindow window = session.Ui(() => (FormWindow)session.Views.Windows[1]);
+
+                session.Ui(() => session.Item(menu, "Minimize").PerformClick());
+                Assert.False(session.Ui(() => window.Visible));
+                session.Ui(() => session.Item(menu, "Restore").PerformClick());
+                Assert.True(session.Ui(() => window.Visible));
+                session.Ui(() => session.Item(menu, "Maximize").PerformClick());
+                Assert.Equal(FormWindowState.Maximized, session.Ui(() => window.WindowState));
+                session.Ui(() => session.Item(menu, "Previous").PerformClick());
+                Assert.Equal(Session.Server, session.Ui(() => session.Views.ActiveWindow));
+                session.Ui(() => session.Item(menu, "Next").PerformClick());
+                Assert.Equal(Session.Server, session.Ui(() => session.Views.ActiveWindow));
+                session.Ui(() => session.Item(menu, "Dock/Undock").PerformClick());
+                Assert.Null(session.Ui(() => window.MdiParent));
+                session.Ui(() => session.Item(menu, "Dock/Undock").PerformClick());
+                Assert.Same(session.Form, session.Ui(() => window.MdiParent));
+                session.Ui(() => session.Item(menu, "Close").PerformClick());
+                Assert.Equal("PART #a :Closing window", session.Next());
+                Assert.False(session.Ui(() => session.Views.CheckWindow(ChanA)));
+            }
+        }
+    }
+}
