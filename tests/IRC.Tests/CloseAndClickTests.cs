@@ -122,6 +122,9 @@ namespace IRC.Tests
                 session.Send(":bob!~b@h NOTICE me :come to #other: now");
                 session.WaitFor(() => session.Console().Contains("#other"));
                 RichTextBox box = session.Ui(() => session.Views.GetRichTextBox(Session.Server));
+                System.Drawing.Point over = session.Ui(() => box.GetPositionFromCharIndex(box.Text.IndexOf("#other") + 2));
+                session.Raise(box, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, over.X + 1, over.Y + 2, 0));
+                Assert.Equal(Cursors.Hand, session.Ui(() => box.Cursor));
                 session.Ui(() => box.SelectionStart = box.Text.IndexOf("#other") + 2);
                 session.Raise(box, "OnClick", EventArgs.Empty);
                 Assert.Equal("JOIN #other", session.Next());
