@@ -702,7 +702,7 @@ namespace IRC
                         this.windowControl.AddWindow("!" + nick, _Server, this.UseTabs, false);
                         // Mono keeps the selected index, not the selected page, when a tab is
                         // inserted before it, so the view that had the focus is selected again.
-                        if (selectedView != null) {
+                        if (this.UseTabs && selectedView != null) {
                             this.windowControl.SetSelectedWindow(selectedView);
                         }
                         if (!this.UseTabs && this.ShowTopic == false) {

@@ -116,6 +116,19 @@ namespace IRC.Tests
         }
 
         [Fact]
+        public void AKeyInAMessageBoxGivesTheFocusBackToTheInput()
+        {
+            using (Session session = new Session(true)) {
+                RichTextBox box = session.Ui(() => session.Views.GetRichTextBox(Session.Server));
+                TextBox input = session.Ui(() => session.Views.GetInputTextBox(Session.Server));
+                session.Ui(() => box.Focus());
+                session.WaitFor(() => box.Focused);
+                session.Raise(box, "OnKeyUp", new KeyEventArgs(Keys.A));
+                session.WaitFor(() => input.Focused);
+            }
+        }
+
+        [Fact]
         public void ClickOnAChannelNameJoinsIt()
         {
             using (Session session = new Session(true)) {
