@@ -524,11 +524,13 @@ namespace IRC
                 identHost = prefix.Substring(k + 1);
             }
             bool own = nick.ToLower() == this.OwnNick(_Server).ToLower();
-            // The channel's view and state, for commands whose first parameter is a channel.
+            // The channel's view and state, for lines that name a channel: first in a command,
+            // after our nick in a reply, and after the "=" of a names reply.
+            int channelPos = !Char.IsDigit(command[0]) ? 0 : (command == "353") ? 2 : 1;
             string view = null;
             ChannelControl channelIndex = null;
-            if (p.Length > 0 && p[0].StartsWith("#")) {
-                view = p[0].ToLower() + "¦" + _Server;
+            if (p.Length > channelPos && p[channelPos].StartsWith("#")) {
+                view = p[channelPos].ToLower() + "¦" + _Server;
                 channelIndex = this.Channel(view);
             }
 
@@ -562,33 +564,29 @@ namespace IRC
                     return;
                 case "353":
                     // ":server 353 me = #chan :@op +voiced nick"
-                    ChannelControl namesChannel = (p.Length > 3) ? this.Channel(p[2] + "¦" + _Server) : null;
-                    if (namesChannel != null) {
+                    if (channelIndex != null && p.Length > 3) {
                         foreach (string nameIndex in p[3].Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries)) {
-                            namesChannel.AddUser(nameIndex);
+                            channelIndex.AddUser(nameIndex);
                         }
                     }
                     break;
                 case "352":
                     // ":server 352 me #chan ident host server nick flags :hops realname"
-                    ChannelControl whoChannel = (p.Length > 5) ? this.Channel(p[1] + "¦" + _Server) : null;
-                    if (whoChannel != null && whoChannel.Users.ContainsKey(p[5].ToLower())) {
-                        this.SetIdentHost((ChannelControl.User)whoChannel.Users[p[5].ToLower()], p[2] + "@" + p[3]);
+                    if (channelIndex != null && p.Length > 5 && channelIndex.Users.ContainsKey(p[5].ToLower())) {
+                        this.SetIdentHost((ChannelControl.User)channelIndex.Users[p[5].ToLower()], p[2] + "@" + p[3]);
                     }
                     break;
                 case "332":
                     // ":server 332 me #chan :topic"
-                    ChannelControl topicChannel = (p.Length > 2) ? this.Channel(p[1] + "¦" + _Server) : null;
-                    if (topicChannel != null) {
-                        topicChannel.Topic = p[2];
+                    if (channelIndex != null && p.Length > 2) {
+                        channelIndex.Topic = p[2];
                     }
                     break;
                 case "324":
                     // ":server 324 me #chan +modes args"
-                    ChannelControl modeChannel = (p.Length > 2) ? this.Channel(p[1] + "¦" + _Server) : null;
-                    if (modeChannel != null) {
-                        modeChannel.SetModes(p[2], p, 3, true);
-                        this.windowControl.RefreshChannelMenu(p[1].ToLower() + "¦" + _Server);
+                    if (channelIndex != null && p.Length > 2) {
+                        channelIndex.SetModes(p[2], p, 3, true);
+                        this.windowControl.RefreshChannelMenu(view);
                     }
                     break;
                 case "TOPIC":
