@@ -15,7 +15,7 @@ namespace IRC.Tests
         {
             _Session.Ui(() => _Session.Views.SetSelectedWindow(_View));
             Menu tabMenu = _Session.Ui(() => (Menu)_Session.Form.panel2.Controls[0].ContextMenu);
-            _Session.Ui(() => _Session.Item(tabMenu, "Close Tab").PerformClick());
+            _Session.Click(tabMenu, "Close Tab");
         }
 
         [Fact]
@@ -43,7 +43,7 @@ namespace IRC.Tests
                     CloseTab(session, Session.Server);
                 } else {
                     Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
-                    session.Ui(() => session.Item(menu, "Close").PerformClick());
+                    session.Click(menu, "Close");
                 }
                 Assert.Equal("QUIT :Bye now", session.Next());
                 Assert.True(session.Ended());
@@ -60,7 +60,7 @@ namespace IRC.Tests
                 session.WaitFor(() => !session.Views.IsActive("#kicked¦localhost"));
                 foreach (string view in new string[] {"#kicked¦localhost", Chan}) {
                     Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(view).ContextMenu);
-                    session.Ui(() => session.Item(menu, "Close").PerformClick());
+                    session.Click(menu, "Close");
                 }
                 Assert.Equal("PART #test :Closing window", session.Next());
                 foreach (string view in new string[] {"#kicked¦localhost", Chan}) {
@@ -75,13 +75,13 @@ namespace IRC.Tests
         {
             using (Session session = new Session(true)) {
                 Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
-                session.Ui(() => session.Item(menu, "Ping").PerformClick());
+                session.Click(menu, "Ping");
                 string ping = session.Next();
                 Assert.StartsWith("PING ", ping);
                 session.Send(":irc.test PONG irc.test :" + ping.Substring(5));
                 session.WaitFor(() => session.Console().Contains("PONG irc.test :" + ping.Substring(5)));
 
-                session.Ui(() => session.Item(menu, "Disconnect").PerformClick());
+                session.Click(menu, "Disconnect");
                 Assert.Equal("QUIT :Leaving", session.Next());
                 Assert.False(session.Ui(() => session.Form.serverControl.IsConnected(Session.Server)));
                 session.Irc.Dispose();

@@ -72,18 +72,15 @@ namespace IRC.Tests
                     new string[] {"CTCP", "Time", "PRIVMSG bob :\u0001TIME\u0001"},
                 };
                 foreach (string[] item in cases) {
-                    MenuItem menuItem = session.Item(users.ContextMenu, item[0], item[1]);
-                    session.Ui(() => menuItem.PerformClick());
+                    session.Click(users.ContextMenu, item[0], item[1]);
                     for (int i = 2; i < item.Length; i++) {
                         Assert.Equal(item[i], session.Next());
                     }
                 }
-                MenuItem ping = session.Item(users.ContextMenu, "CTCP", "Ping");
-                session.Ui(() => ping.PerformClick());
+                session.Click(users.ContextMenu, "CTCP", "Ping");
                 Assert.Matches("^PRIVMSG bob :\u0001PING [0-9]+\u0001$", session.Next());
 
-                MenuItem slap = session.Item(users.ContextMenu, "SLAP!");
-                session.Ui(() => slap.PerformClick());
+                session.Click(users.ContextMenu, "SLAP!");
                 Assert.Equal("PRIVMSG #test :\u0001ACTION slaps bob around a bit with a large trout\u0001", session.Next());
                 Assert.Contains("* me slaps bob around a bit with a large trout", session.Text(Chan));
             }
@@ -121,11 +118,10 @@ namespace IRC.Tests
                     new string[] {"Moderate", "Only ops set Topic", "MODE #test -t"},
                 };
                 foreach (string[] item in cases) {
-                    MenuItem menuItem = session.Item(menu, item[0], item[1]);
-                    session.Ui(() => menuItem.PerformClick());
+                    session.Click(menu, item[0], item[1]);
                     Assert.Equal(item[2], session.Next());
                 }
-                session.Ui(() => session.Item(menu, "Clear").PerformClick());
+                session.Click(menu, "Clear");
                 Assert.Equal("", session.Text(Chan));
                 Assert.All(session.Ui(() => (string[])session.Form.Messages[Chan]), line => Assert.Null(line));
 
@@ -133,8 +129,7 @@ namespace IRC.Tests
                 session.WaitFor(() => session.Views.CheckWindow("!bob¦localhost"));
                 Menu queryMenu = session.Ui(() => (Menu)session.Views.GetRichTextBox("!bob¦localhost").ContextMenu);
                 foreach (string command in new string[] {"Whois", "Who", "Whowas"}) {
-                    MenuItem menuItem = session.Item(queryMenu, "Info", command);
-                    session.Ui(() => menuItem.PerformClick());
+                    session.Click(queryMenu, "Info", command);
                     Assert.Equal(command.ToUpper() + " bob", session.Next());
                 }
             }

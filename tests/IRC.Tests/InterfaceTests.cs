@@ -12,8 +12,7 @@ namespace IRC.Tests
 
         static void ClickViewMenu(Session _Session, string _Text)
         {
-            MenuItem item = _Session.Item(_Session.Ui(() => (Menu)_Session.Form.Menu), "View", _Text);
-            _Session.Ui(() => item.PerformClick());
+            _Session.Click(_Session.Ui(() => (Menu)_Session.Form.Menu), "View", _Text);
         }
 
         static void AssertViewsKept(Session _Session)
@@ -58,7 +57,7 @@ namespace IRC.Tests
                 AssertViewsKept(session);
                 Assert.Equal(" Server", session.Ui(() => session.Views.GetWindowText(Session.Server)));
                 Menu tabMenu = session.Ui(() => (Menu)session.Form.panel2.Controls[0].ContextMenu);
-                session.Ui(() => session.Item(tabMenu, "Close Tab").PerformClick());
+                session.Click(tabMenu, "Close Tab");
                 Assert.Equal("PART #b :Closing window", session.Expect("PART"));
             }
         }
@@ -92,21 +91,21 @@ namespace IRC.Tests
                 Menu menu = session.Ui(() => ((ToolStripControlHost)session.Form.toolStrip1.Items[ChanA]).Control.ContextMenu);
                 FormWindow window = session.Ui(() => (FormWindow)session.Views.Windows[1]);
 
-                session.Ui(() => session.Item(menu, "Minimize").PerformClick());
+                session.Click(menu, "Minimize");
                 Assert.False(session.Ui(() => window.Visible));
-                session.Ui(() => session.Item(menu, "Restore").PerformClick());
+                session.Click(menu, "Restore");
                 Assert.True(session.Ui(() => window.Visible));
-                session.Ui(() => session.Item(menu, "Maximize").PerformClick());
+                session.Click(menu, "Maximize");
                 Assert.Equal(FormWindowState.Maximized, session.Ui(() => window.WindowState));
-                session.Ui(() => session.Item(menu, "Previous").PerformClick());
+                session.Click(menu, "Previous");
                 Assert.Equal(Session.Server, session.Ui(() => session.Views.ActiveWindow));
-                session.Ui(() => session.Item(menu, "Next").PerformClick());
+                session.Click(menu, "Next");
                 Assert.Equal(Session.Server, session.Ui(() => session.Views.ActiveWindow));
-                session.Ui(() => session.Item(menu, "Dock/Undock").PerformClick());
+                session.Click(menu, "Dock/Undock");
                 Assert.Null(session.Ui(() => window.MdiParent));
-                session.Ui(() => session.Item(menu, "Dock/Undock").PerformClick());
+                session.Click(menu, "Dock/Undock");
                 Assert.Same(session.Form, session.Ui(() => window.MdiParent));
-                session.Ui(() => session.Item(menu, "Close").PerformClick());
+                session.Click(menu, "Close");
                 Assert.Equal("PART #a :Closing window", session.Next());
                 Assert.False(session.Ui(() => session.Views.CheckWindow(ChanA)));
             }

@@ -120,6 +120,13 @@ namespace IRC.Tests
             });
         }
 
+        /// <summary>Clicks a context menu item, found by its path of texts.</summary>
+        public void Click(Menu _Menu, params string[] _Path)
+        {
+            MenuItem item = Item(_Menu, _Path);
+            Ui(() => item.PerformClick());
+        }
+
         /// <summary>Selects a view, types a line into its input box and presses Enter.</summary>
         public void Type(string _View, string _Text)
         {
