@@ -2609,8 +2609,8 @@ namespace IRC
         {
             MenuItem senderIndex = (MenuItem)Sender;
             if (senderIndex != null) {
-                // The current local time is sent as the ping token.
-                mainForm.serverControl.SendRaw("PING " + System.DateTime.Now.ToString(), senderIndex.Name);
+                // The current local time is sent as the ping token, its one trailing parameter.
+                mainForm.serverControl.SendRaw("PING :" + System.DateTime.Now.ToString(), senderIndex.Name);
             }
         }
 

@@ -77,9 +77,15 @@ namespace IRC.Tests
                 Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
                 session.Click(menu, "Ping");
                 string ping = session.Next();
-                Assert.StartsWith("PING ", ping);
-                session.Send(":irc.test PONG irc.test :" + ping.Substring(5));
-                session.WaitFor(() => session.Console().Contains("PONG irc.test :" + ping.Substring(5)));
+                // As a real server: the PING's one parameter comes back in a PONG, while a second
+                // one names a server to send the PING on to, which it does not know.
+                string[] words = ping.Split(new char[] {' '}, 3);
+                bool oneParameter = ping.StartsWith("PING :") || words.Length == 2;
+                string time = ping.StartsWith("PING :") ? ping.Substring(6) : words[1];
+                session.Send(oneParameter ? ":irc.test PONG irc.test :" + time : ":irc.test 402 me " + words[2] + " :No such server");
+                session.WaitFor(() => session.Console().Contains("PONG") || session.Console().Contains("No such server"));
+                Assert.Contains("PONG irc.test :" + time, session.Console());
+                Assert.True(Math.Abs((DateTime.Parse(time) - DateTime.Now).TotalMinutes) < 1);
 
                 session.Click(menu, "Disconnect");
                 Assert.Equal("QUIT :Leaving", session.Next());
