@@ -642,7 +642,6 @@ namespace IRC
                             this.windowControl.SetWindowText(_Server, "Server - " + newNick, false);
                         }
                         this.Print(_Server, "You are now known as " + newNick);
-                        return;
                     }
                     foreach (ChannelControl nickChannel in this.ServerChannels(_Server)) {
                         if (nickChannel.Users.ContainsKey(nick.ToLower())) {

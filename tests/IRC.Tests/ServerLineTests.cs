@@ -134,13 +134,16 @@ namespace IRC.Tests
         }
 
         [Fact]
-        public void OwnNickChangeRetitlesTheConsole()
+        public void OwnNickChangeRetitlesTheConsoleAndRenamesUsInChannels()
         {
             using (Session session = new Session(false)) {
+                session.Join("#test", "@me bob", "t");
                 Assert.Equal("Server - me", session.Ui(() => session.Views.GetWindowText(Session.Server)));
                 session.Send(":me!me@localhost NICK :myself");
                 session.WaitFor(() => session.Views.GetWindowText(Session.Server) == "Server - myself");
                 Assert.Equal("myself", session.Ui(() => (string)session.Form.UserNicks[Session.Server]));
+                Assert.Equal(new string[] {"@myself", "bob"}, session.Users(Chan));
+                Assert.Contains("* me is now known as myself", session.Text(Chan));
             }
         }
 
