@@ -338,6 +338,10 @@ namespace IRC
             TextBox inputIndex = (TextBox)Sender;
             if (e.KeyCode == Keys.ShiftKey) {
                 this.ShiftPressed = true;
+            } else if (e.KeyCode == Keys.Tab) {
+                // Mono puts the tab in the box when KeyDown is not handled, before the KeyPress
+                // in which WindowControl.TextBox_Pressed swallows it.
+                e.Handled = true;
             } else if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) {
                 e.Handled = true;
                 string viewIndex = this.windowControl.GetSelectedWindow();

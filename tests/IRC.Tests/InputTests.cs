@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -30,6 +31,19 @@ namespace IRC.Tests
                 }
                 session.Type(Chan, "   ");
                 session.ExpectNothingSent();
+            }
+        }
+
+        [Fact]
+        public void TabInTheInputLineInsertsNothing()
+        {
+            using (Session session = new Session(true)) {
+                TextBox input = session.Ui(() => session.Views.GetInputTextBox(Session.Server));
+                session.Ui(() => { input.Focus(); input.Text = "/hi"; input.SelectionStart = 3; });
+                // The key-down message of Tab, as Mono's TextBox takes it from the keyboard.
+                object[] keyDown = {Message.Create(IntPtr.Zero, 0x0100, (IntPtr)Keys.Tab, IntPtr.Zero)};
+                session.Ui(() => typeof(TextBoxBase).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(input, keyDown));
+                Assert.Equal("/hi", session.Ui(() => input.Text));
             }
         }
 
