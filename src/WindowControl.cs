@@ -1173,10 +1173,14 @@ namespace IRC
                         // server. The loop sets nLastPos to the server console's index and then
                         // moves it forward over each "#" or "!" tab that follows, until another
                         // console tab ends that run. If no console named _Element2 exists,
-                        // nLastPos stays -1 and the page is never inserted.
+                        // nLastPos stays -1 and the page goes at the end.
                         if (nLastPos != -1)
                         {
                             this.tabControl.TabPages.Insert(nLastPos + 1, tabPageIndex);
+                        }
+                        else
+                        {
+                            this.tabControl.TabPages.Add(tabPageIndex);
                         }
                     }
                     else

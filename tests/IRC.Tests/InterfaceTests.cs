@@ -63,6 +63,23 @@ namespace IRC.Tests
         }
 
         [Fact]
+        public void AChannelWhoseConsoleWasClosedBecomesATab()
+        {
+            using (Session session = new Session(false)) {
+                session.Join("#a", "@me bob", "Topic A");
+                Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
+                session.Click(menu, "Close");
+                Assert.Equal("QUIT :Leaving", session.Expect("QUIT"));
+
+                ClickViewMenu(session, "Use Tabs");
+                Assert.True(session.Ui(() => session.Views.CheckWindow(ChanA)));
+                Assert.Contains("You have joined #a", session.Text(ChanA));
+                ClickViewMenu(session, "Use Tabs");
+                Assert.True(session.Ui(() => session.Views.CheckWindow(ChanA)));
+            }
+        }
+
+        [Fact]
         public void ShowTopicMovesTopicsBetweenTitleAndBox()
         {
             using (Session session = new Session(false)) {
