@@ -2122,7 +2122,9 @@ namespace IRC
         private void TabControl_DrawItem(object _Sender, DrawItemEventArgs _e)
         {
             for (int i=0; i<tabControl.TabCount; i++) {
-                _e.Graphics.DrawString(tabControl.TabPages[i].Text, tabControl.TabPages[i].Font, new SolidBrush(tabControl.TabPages[i].ForeColor), (RectangleF)tabControl.GetTabRect(i), StringFormat.GenericDefault);
+                SolidBrush brushIndex = new SolidBrush(tabControl.TabPages[i].ForeColor);
+                _e.Graphics.DrawString(tabControl.TabPages[i].Text, tabControl.TabPages[i].Font, brushIndex, (RectangleF)tabControl.GetTabRect(i), StringFormat.GenericDefault);
+                brushIndex.Dispose();
             }
         }
 
