@@ -81,11 +81,11 @@ namespace IRC
             mainForm.InterFaceChange = true;
 
             string[] name;
-            string stringIndex    = "";
-            string nameIndex      = "";
-            string topicIndex     = "";
+            string viewIndex      = "";
+            string serverIndex    = "";
+            string elementIndex   = "";
             string activeWindow   = "";
-            string outputIndex    = "";
+            string titleIndex     = "";
             int k                 = -1;
 
             FormWindow windowIndex;
@@ -122,16 +122,16 @@ namespace IRC
                                     k = windowIndex.Text.IndexOf(" - ");
                                     if (k > -1)
                                     {
-                                        topicIndex = windowIndex.Text.Substring(0, k);
+                                        elementIndex = windowIndex.Text.Substring(0, k);
                                     }
                                     else
                                     {
-                                        topicIndex = windowIndex.Text.Trim();
+                                        elementIndex = windowIndex.Text.Trim();
                                     }
                                 }
                                 else
                                 {
-                                    topicIndex = windowIndex.Text.Trim();
+                                    elementIndex = windowIndex.Text.Trim();
                                 }
                             }
                             else
@@ -144,24 +144,24 @@ namespace IRC
                                         // Query titles lack the "!" that AddWindow uses to
                                         // recognise a query, so it is added back here. AddWindow
                                         // strips it again for the visible caption.
-                                        topicIndex = "!" + windowIndex.Text.Substring(0, k);
+                                        elementIndex = "!" + windowIndex.Text.Substring(0, k);
                                     }
                                     else
                                     {
-                                        topicIndex = "!" + windowIndex.Text.Trim();
+                                        elementIndex = "!" + windowIndex.Text.Trim();
                                     }
                                 }
                                 else
                                 {
-                                    topicIndex = "!" + windowIndex.Text.Trim();
+                                    elementIndex = "!" + windowIndex.Text.Trim();
                                 }
                             }
-                            nameIndex = name[1];
+                            serverIndex = name[1];
                         }
                         else
                         {
-                            topicIndex	= "";
-                            nameIndex	= "";
+                            elementIndex	= "";
+                            serverIndex	= "";
                         }
                     }
                     else
@@ -171,23 +171,23 @@ namespace IRC
                         k = windowIndex.Text.IndexOf(" - ");
                         if (k > -1)
                         {
-                            outputIndex	= windowIndex.Text.Substring(0, k);
+                            titleIndex	= windowIndex.Text.Substring(0, k);
                         }
                         else
                         {
-                            outputIndex	= windowIndex.Text.Trim();
+                            titleIndex	= windowIndex.Text.Trim();
                         }
                         // For a console the view name doubles as both arguments, so AddWindow sees
                         // _Element == _Element2 and treats the view as a console.
-                        topicIndex	= windowIndex.Name;
-                        nameIndex	= windowIndex.Name;
+                        elementIndex	= windowIndex.Name;
+                        serverIndex	= windowIndex.Name;
                     }
 
                     // Views whose name did not split into exactly two parts are skipped and not
                     // rebuilt as tabs.
-                    if (topicIndex != "" && nameIndex != "")
+                    if (elementIndex != "" && serverIndex != "")
                     {
-                        AddWindow(topicIndex, nameIndex, true, true);
+                        AddWindow(elementIndex, serverIndex, true, true);
 
                         if (windowIndex.Name.StartsWith("#")) {
                             ChannelControl channelIndex = mainForm.Channel(windowIndex.Name);
@@ -225,12 +225,12 @@ namespace IRC
                             // This reads the topic box from the still-existing window. UseTabs may
                             // already be true here, in which case the lookup goes through the tab
                             // control and finds the freshly built page.
-                            TextBox dockTipTextBox = this.GetTopicTextBox(windowIndex.Name);
-                            if (dockTipTextBox != null && dockTipTextBox.Text != "") {
+                            TextBox oldTopicTextBox = this.GetTopicTextBox(windowIndex.Name);
+                            if (oldTopicTextBox != null && oldTopicTextBox.Text != "") {
                                 if ((tabControl.TabPages.ContainsKey(windowIndex.Name)) && tabControl.TabPages[windowIndex.Name].Controls.Count > 2) {
                                     TextBox topicTextBoxIndex = (TextBox)tabControl.TabPages[windowIndex.Name].Controls[2];
                                     if (topicTextBoxIndex != null) {
-                                        topicTextBoxIndex.Text	= dockTipTextBox.Text;
+                                        topicTextBoxIndex.Text	= oldTopicTextBox.Text;
                                     }
                                     topicTextBoxIndex = null;
 					                
@@ -250,22 +250,22 @@ namespace IRC
                                     }
                                 }						        
                             }
-                            dockTipTextBox = null;
-                        } else if (outputIndex != "") {
+                            oldTopicTextBox = null;
+                        } else if (titleIndex != "") {
                             if ( (tabControl.TabPages.ContainsKey(windowIndex.Name)) ) {
                                 // The leading space matches the caption padding used when tabs are
                                 // created.
-                                tabControl.TabPages[windowIndex.Name].Text = " " + outputIndex;
+                                tabControl.TabPages[windowIndex.Name].Text = " " + titleIndex;
                             }
                         }
 
                     }
                     windowIndex = null;
 
-                    topicIndex      = "";
-                    nameIndex       = "";
-                    stringIndex     = "";
-                    outputIndex     = "";
+                    elementIndex    = "";
+                    serverIndex     = "";
+                    viewIndex       = "";
+                    titleIndex      = "";
                 }
 
                 // The old windows are disposed only after every tab has been built from them.
@@ -321,57 +321,57 @@ namespace IRC
 
                 for (int i = 0; i < tabControl.TabCount; i++)
                 {
-                    stringIndex = tabControl.TabPages[i].Name;
-                    if ((stringIndex.StartsWith("#")) || (stringIndex.StartsWith("!")))
+                    viewIndex = tabControl.TabPages[i].Name;
+                    if ((viewIndex.StartsWith("#")) || (viewIndex.StartsWith("!")))
                     {
-                        name = stringIndex.Split(new char[] { '¦' });
+                        name = viewIndex.Split(new char[] { '¦' });
                         if (name.Length == 2)
                         {
-                            if (stringIndex.StartsWith("#"))
+                            if (viewIndex.StartsWith("#"))
                             {
-                                topicIndex = tabControl.TabPages[i].Text.Trim();
+                                elementIndex = tabControl.TabPages[i].Text.Trim();
                             }
                             else
                             {
-                                topicIndex = "!" + tabControl.TabPages[i].Text.Trim();
+                                elementIndex = "!" + tabControl.TabPages[i].Text.Trim();
                             }
-                            nameIndex = name[1];
+                            serverIndex = name[1];
                         }
                         else
                         {
-                            topicIndex	= "";
-                            nameIndex	= "";
+                            elementIndex	= "";
+                            serverIndex	= "";
                         }
                     }
                     else
                     {
                         // The console caption regains the " - nick" suffix from UserNicks, the
                         // reverse of the split done when switching to tabs.
-                        if (mainForm.UserNicks.ContainsKey(stringIndex))
+                        if (mainForm.UserNicks.ContainsKey(viewIndex))
                         {
-                            outputIndex	= tabControl.TabPages[i].Text.Trim() + " - " + mainForm.UserNicks[stringIndex];
+                            titleIndex	= tabControl.TabPages[i].Text.Trim() + " - " + mainForm.UserNicks[viewIndex];
                         }
                         else
                         {
-                            outputIndex	= tabControl.TabPages[i].Text.Trim();
+                            titleIndex	= tabControl.TabPages[i].Text.Trim();
                         }
-                        topicIndex	= stringIndex;
-                        nameIndex	= stringIndex;
+                        elementIndex	= viewIndex;
+                        serverIndex	= viewIndex;
                     }
 
-                    if (topicIndex != "" && nameIndex != "")
+                    if (elementIndex != "" && serverIndex != "")
                     {
                         // When _UseTabs is false, AddWindow adds each window to Windows.
                         // GetArrayObjectFromString can then find it immediately after.
-                        this.AddWindow(topicIndex, nameIndex, false, true);
+                        this.AddWindow(elementIndex, serverIndex, false, true);
 
-                        if (stringIndex.StartsWith("#")) {
+                        if (viewIndex.StartsWith("#")) {
 
-                            k = this.GetArrayObjectFromString(stringIndex);
+                            k = this.GetArrayObjectFromString(viewIndex);
                             if (k > -1) {
                                 windowIndex = (FormWindow)Windows[k];
 
-                                ChannelControl channelIndex = mainForm.Channel(stringIndex);
+                                ChannelControl channelIndex = mainForm.Channel(viewIndex);
                                 if (channelIndex != null) {
                                     if (windowIndex.Controls.Count > 0) {
                                         SplitContainer splitContainerIndex = (SplitContainer)windowIndex.Controls[0];
@@ -405,37 +405,37 @@ namespace IRC
 
                             k = -1;
 
-                        } else if (stringIndex.StartsWith("!")) {
+                        } else if (viewIndex.StartsWith("!")) {
 
-                            k = this.GetArrayObjectFromString(stringIndex);
+                            k = this.GetArrayObjectFromString(viewIndex);
                             if (k > -1) {
                                 windowIndex = (FormWindow)Windows[k];
                                 if (windowIndex != null) {
-                                    TextBox dockTipTextBox = this.GetTopicTextBox(stringIndex);
-                                    if (dockTipTextBox != null && dockTipTextBox.Text != "") {
+                                    TextBox oldTopicTextBox = this.GetTopicTextBox(viewIndex);
+                                    if (oldTopicTextBox != null && oldTopicTextBox.Text != "") {
 
                                         if (windowIndex.Controls.Count > 2) {
                                             TextBox topicTextBoxIndex = (TextBox)windowIndex.Controls[2];
                                             if (topicTextBoxIndex != null) {
-                                                topicTextBoxIndex.Text	= dockTipTextBox.Text;
+                                                topicTextBoxIndex.Text	= oldTopicTextBox.Text;
                                             }
                                             topicTextBoxIndex = null;
                                         }
                                     }
-                                    dockTipTextBox = null;        
+                                    oldTopicTextBox = null;        
                                 }
                                 windowIndex = null;
                             }
 
                             k = -1;
 
-                        } else if (outputIndex != "") {
+                        } else if (titleIndex != "") {
 
-                            k = this.GetArrayObjectFromString(stringIndex);
+                            k = this.GetArrayObjectFromString(viewIndex);
                             if (k > -1) {
                                 windowIndex = (FormWindow)Windows[k];
                                 if (windowIndex != null) {
-                                    windowIndex.Text = outputIndex;
+                                    windowIndex.Text = titleIndex;
                                 }
                                 windowIndex = null;
                             }
@@ -446,10 +446,10 @@ namespace IRC
                     }
                     windowIndex = null;
 
-                    topicIndex      = "";
-                    nameIndex       = "";
-                    stringIndex     = "";
-                    outputIndex     = "";
+                    elementIndex    = "";
+                    serverIndex     = "";
+                    viewIndex       = "";
+                    titleIndex      = "";
                 }
 
                 // The tab control is disposed only after all windows are built from its pages,
