@@ -624,24 +624,24 @@ namespace IRC
             else
             {
     
-                string tipText = "";
-                string nameText	= "";
+                string nameText = "";
+                string titleText	= "";
 
                 if (!bIsConsole)
                 {
-                    nameText	= tabTip;
-                    tipText		= _Element + "¦" + _Element2;
+                    titleText	= tabTip;
+                    nameText	= _Element + "¦" + _Element2;
                 }
                 else
                 {
-                    nameText	= "Server";
-                    tipText		= _Element;
+                    titleText	= "Server";
+                    nameText	= _Element;
                 }
 
-                // tipText becomes the form name and therefore the lookup key in Windows. nameText
+                // nameText becomes the form name and therefore the lookup key in Windows. titleText
                 // is only the visible title.
-                windowIndex                     = new FormWindow(tipText, mainForm);
-                windowIndex.Text 	        = nameText;
+                windowIndex                     = new FormWindow(nameText, mainForm);
+                windowIndex.Text 	        = titleText;
                 windowIndex.ClientSize          = new Size(500, 400);
                 // Disposing a window runs CloseWindow, which removes its state. Code that disposes
                 // windows outside a close must set InterFaceChange first.
@@ -933,11 +933,11 @@ namespace IRC
                     sep3.Name						    = "MessageMenuItem2¦" + _Element;
                     sep3.Text						    = "-";
 
-                    MenuItem channMenuModer			    = new MenuItem();
+                    MenuItem userMenuModerate		    = new MenuItem();
                     // The plain name "Moderate" is what RefreshChannelMenu looks up to refill this
                     // submenu with the current channel modes.
-                    channMenuModer.Name				    = "Moderate";
-                    channMenuModer.Text				    = "Moderate";
+                    userMenuModerate.Name			    = "Moderate";
+                    userMenuModerate.Text			    = "Moderate";
 
                     MenuItem sep5					    = new MenuItem();
                     sep5.Name						    = "MessageMenuItem4¦" + _Element;
@@ -966,7 +966,7 @@ namespace IRC
                     menu   				                = new ContextMenu(new MenuItem[] {
                                             subMenu,
                                             sep3,
-                                            channMenuModer,
+                                            userMenuModerate,
                                             sep5,
                                             userMenuClear,
                                             sep6,
@@ -1006,10 +1006,10 @@ namespace IRC
                     sep.Name						= "MessageMenuItem2¦" + _Element;
                     sep.Text						= "-";
 
-                    MenuItem moduleMenuItem			= new MenuItem();
-                    moduleMenuItem.Name				= _Element + "¦" + _Element2;
-                    moduleMenuItem.Text 			= "Clear";
-                    moduleMenuItem.Click			+= delegate(Object sender, EventArgs e) {
+                    MenuItem userMenuClear			= new MenuItem();
+                    userMenuClear.Name				= _Element + "¦" + _Element2;
+                    userMenuClear.Text 				= "Clear";
+                    userMenuClear.Click				+= delegate(Object sender, EventArgs e) {
                         mainForm.ParseOutput("/clear", _Element + "¦" + _Element2);
                     };
 
@@ -1026,7 +1026,7 @@ namespace IRC
                     menu					= new ContextMenu(new MenuItem[] {
                                                 subMenu,
                                                 sep,
-                                                moduleMenuItem,
+                                                userMenuClear,
                                                 sep3,
                                                 userMenuClose}
                                                     );
@@ -1054,10 +1054,10 @@ namespace IRC
                     sep4.Name					= "MessageMenuItem4¦" + _Element;
                     sep4.Text					= "-";
 
-                    MenuItem moduleMenuItem		= new MenuItem();
-                    moduleMenuItem.Name 		= _Element;
-                    moduleMenuItem.Text 		= "Clear";
-                    moduleMenuItem.Click		+= delegate(Object sender, EventArgs e) {
+                    MenuItem userMenuClear		= new MenuItem();
+                    userMenuClear.Name 			= _Element;
+                    userMenuClear.Text 			= "Clear";
+                    userMenuClear.Click			+= delegate(Object sender, EventArgs e) {
                         mainForm.ParseOutput("/clear", _Element);
                     };
 
@@ -1076,7 +1076,7 @@ namespace IRC
                                                     sep2,
                                                     discMenuItem,
                                                     sep4,
-                                                    moduleMenuItem,
+                                                    userMenuClear,
                                                     sep6,
                                                     userMenuClose}
                                                         );
@@ -2017,12 +2017,12 @@ namespace IRC
                         // The submenu is cleared first so repeated refreshes do not pile up items.
                         userMenuModerate.MenuItems.Clear();
 
-                        MenuItem channMenuModerate              = new MenuItem();
-                        channMenuModerate.Name                  = channelIndex.Name + "¦" + channelIndex.Server;
-                        channMenuModerate.Text                  = "Moderated";
-                        channMenuModerate.Checked               = channelIndex.IsModerated;
-                        channMenuModerate.Tag                   = "m";
-                        channMenuModerate.Click                 += new EventHandler(ChannelMenu_Click);
+                        MenuItem channMenuModerated             = new MenuItem();
+                        channMenuModerated.Name                 = channelIndex.Name + "¦" + channelIndex.Server;
+                        channMenuModerated.Text                 = "Moderated";
+                        channMenuModerated.Checked              = channelIndex.IsModerated;
+                        channMenuModerated.Tag                  = "m";
+                        channMenuModerated.Click                += new EventHandler(ChannelMenu_Click);
 
                         MenuItem sep                            = new MenuItem();
                         sep.Name                                = "MessageMenuMod2¦" + channelIndex.Name;
@@ -2069,7 +2069,7 @@ namespace IRC
                         channMenuOnlyOpsSet.Click               += new EventHandler(ChannelMenu_Click);
 
                         userMenuModerate.MenuItems.AddRange(new MenuItem[] {
-                                        channMenuModerate,
+                                        channMenuModerated,
                                         sep,
                                         channMenuInviteOnly,
                                         sep2,
