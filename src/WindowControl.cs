@@ -2199,11 +2199,11 @@ namespace IRC
                     // For channels and queries the server is the second part of the name. For a
                     // console the name itself is the server.
                     string[] stringSplit = name.Split(new char[]{'¦'});
-                    string channelDock = null;
+                    string serverIndex = null;
                     if (stringSplit.Length == 2) {
-                        channelDock = stringSplit[1];
+                        serverIndex = stringSplit[1];
                     } else {
-                        channelDock = stringSplit[0];
+                        serverIndex = stringSplit[0];
                     }
                     if (name != null) {
                         if (name.StartsWith("#")) {
@@ -2216,8 +2216,8 @@ namespace IRC
                             if (name.StartsWith("!")) {
                                 this.RemoveDock(name);
                             } else {
-                                if (mainForm.serverControl.IsConnected(channelDock)) {
-                                    mainForm.serverControl.Disconnect(channelDock, mainForm.DefaultQuitMsg);
+                                if (mainForm.serverControl.IsConnected(serverIndex)) {
+                                    mainForm.serverControl.Disconnect(serverIndex, mainForm.DefaultQuitMsg);
                                 }
                                 if (this.GetWindowCount() > 1) {
                                     this.RemoveDock(name);
@@ -2508,34 +2508,34 @@ namespace IRC
 
         private void UserMenu_OpenUserTab(object Sender, EventArgs e)
         {
-            string sAName  = this.GetSelectedWindow();
-            if (sAName != null) {
-                ListBox nControl  = this.GetListBox(sAName);
-                if (nControl != null && nControl.SelectedItem != null) {
-                    string temp = nControl.SelectedItem.ToString();
+            string activeName = this.GetSelectedWindow();
+            if (activeName != null) {
+                ListBox listBoxIndex = this.GetListBox(activeName);
+                if (listBoxIndex != null && listBoxIndex.SelectedItem != null) {
+                    string nickIndex = listBoxIndex.SelectedItem.ToString();
                     // The user list shows a mode prefix character before some nicks. It is
                     // stripped to get the bare nick.
-                    if (temp.StartsWith("@") || temp.StartsWith("%") || temp.StartsWith("+")) {
-                        temp = temp.Substring(1);
+                    if (nickIndex.StartsWith("@") || nickIndex.StartsWith("%") || nickIndex.StartsWith("+")) {
+                        nickIndex = nickIndex.Substring(1);
                     }
 
-                    string[] sSplit = sAName.Split(new char[] {'¦'});
-                    if (temp != null) {
+                    string[] sSplit = activeName.Split(new char[] {'¦'});
+                    if (nickIndex != null) {
                         // The query key is "!nick¦server" in lowercase, matching how AddWindow
                         // names it.
-                        if (!this.CheckWindow("!" + temp.ToLower() + "¦" + sSplit[1])) {
-                            this.AddWindow("!" + temp, sSplit[1], mainForm.UseTabs, true);
+                        if (!this.CheckWindow("!" + nickIndex.ToLower() + "¦" + sSplit[1])) {
+                            this.AddWindow("!" + nickIndex, sSplit[1], mainForm.UseTabs, true);
 
-                            ChannelControl cc = mainForm.Channel(sAName);
-                            if (cc != null && cc.Users.ContainsKey(temp.ToLower())) {
-                                ChannelControl.User cu = (ChannelControl.User)cc.Users[temp.ToLower()];
+                            ChannelControl cc = mainForm.Channel(activeName);
+                            if (cc != null && cc.Users.ContainsKey(nickIndex.ToLower())) {
+                                ChannelControl.User cu = (ChannelControl.User)cc.Users[nickIndex.ToLower()];
                                 if (cu != null) {
                                     // The user's ident@host becomes the query subtitle, in the
                                     // title or the topic box depending on the mode.
                                     if (!mainForm.UseTabs && mainForm.ShowTopic == false) {
-                                        this.SetWindowText("!" + temp.ToLower() + "¦" + sSplit[1], temp + " - " + cu.Ident + "@" + cu.Host, false);
+                                        this.SetWindowText("!" + nickIndex.ToLower() + "¦" + sSplit[1], nickIndex + " - " + cu.Ident + "@" + cu.Host, false);
                                     } else {
-                                        TextBox tb = this.GetTopicTextBox("!" + temp.ToLower() + "¦" + sSplit[1]);
+                                        TextBox tb = this.GetTopicTextBox("!" + nickIndex.ToLower() + "¦" + sSplit[1]);
                                         if (tb != null && tb.Text == "") {
                                             tb.Text = cu.Ident + "@" + cu.Host;
                                         }
@@ -2543,11 +2543,11 @@ namespace IRC
                                 }
                             }
                         } else {
-                            ChannelControl cc2 = mainForm.Channel(sAName);
-                            if (cc2 != null && cc2.Users.ContainsKey(temp.ToLower())) {
-                                ChannelControl.User cu = (ChannelControl.User)cc2.Users[temp.ToLower()];
+                            ChannelControl cc = mainForm.Channel(activeName);
+                            if (cc != null && cc.Users.ContainsKey(nickIndex.ToLower())) {
+                                ChannelControl.User cu = (ChannelControl.User)cc.Users[nickIndex.ToLower()];
                                 if (cu != null) {
-                                    TextBox tb = this.GetTopicTextBox("!" + temp.ToLower() + "¦" + sSplit[1]);
+                                    TextBox tb = this.GetTopicTextBox("!" + nickIndex.ToLower() + "¦" + sSplit[1]);
                                     if (tb != null) {
                                         if (tb.Text != cu.Ident + "@" + cu.Host) {
                                             tb.Text = cu.Ident + "@" + cu.Host;
@@ -2556,7 +2556,7 @@ namespace IRC
                                 }
                             }
 					
-                            this.SetSelectedWindow("!" + temp.ToLower() + "¦" + sSplit[1]);
+                            this.SetSelectedWindow("!" + nickIndex.ToLower() + "¦" + sSplit[1]);
                         }
                     }
                 }
@@ -2566,17 +2566,17 @@ namespace IRC
         private void UserMenu_Click(object Sender, EventArgs e)
         {
             MenuItem senderIndex = (MenuItem)Sender;
-            string aName = this.GetSelectedWindow();
-            if (aName != null) {
-                ListBox nControl  = this.GetListBox(aName);
-                if (nControl != null && nControl.SelectedItem != null) {
-                    string temp = nControl.SelectedItem.ToString();
-                    if (temp.StartsWith("@") || temp.StartsWith("%") || temp.StartsWith("+")) {
-                        temp = temp.Substring(1);
+            string activeName = this.GetSelectedWindow();
+            if (activeName != null) {
+                ListBox listBoxIndex = this.GetListBox(activeName);
+                if (listBoxIndex != null && listBoxIndex.SelectedItem != null) {
+                    string nickIndex = listBoxIndex.SelectedItem.ToString();
+                    if (nickIndex.StartsWith("@") || nickIndex.StartsWith("%") || nickIndex.StartsWith("+")) {
+                        nickIndex = nickIndex.Substring(1);
                     }
                     // Runs the menu item's Tag as a slash command on the selected nick, in the
                     // context of the current view.
-                    mainForm.ParseOutput("/" + senderIndex.Tag + " " + temp, aName);
+                    mainForm.ParseOutput("/" + senderIndex.Tag + " " + nickIndex, activeName);
                 }
             }
         }
