@@ -1415,7 +1415,7 @@ namespace IRC
             RemoveStripItem(_Name.ToLower());
 
             int pointer = GetArrayObjectFromString(_Name.ToLower());
-            if (pointer > -1 && pointer < Windows.Count && pointer < Windows.Count) {
+            if (pointer > -1 && pointer < Windows.Count) {
                 Windows.RemoveAt(pointer);
             }
         }
@@ -2123,7 +2123,7 @@ namespace IRC
         {
             for (int i=0; i<tabControl.TabCount; i++) {
                 SolidBrush brushIndex = new SolidBrush(tabControl.TabPages[i].ForeColor);
-                _e.Graphics.DrawString(tabControl.TabPages[i].Text, tabControl.TabPages[i].Font, brushIndex, (RectangleF)tabControl.GetTabRect(i), StringFormat.GenericDefault);
+                _e.Graphics.DrawString(tabControl.TabPages[i].Text, tabControl.TabPages[i].Font, brushIndex, tabControl.GetTabRect(i), StringFormat.GenericDefault);
                 brushIndex.Dispose();
             }
         }

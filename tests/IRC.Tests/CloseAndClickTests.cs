@@ -14,7 +14,7 @@ namespace IRC.Tests
         static void CloseTab(Session _Session, string _View)
         {
             _Session.Ui(() => _Session.Views.SetSelectedWindow(_View));
-            Menu tabMenu = _Session.Ui(() => (Menu)_Session.Form.panel2.Controls[0].ContextMenu);
+            Menu tabMenu = _Session.Ui(() => _Session.Form.panel2.Controls[0].ContextMenu);
             _Session.Click(tabMenu, "Close Tab");
         }
 
@@ -42,7 +42,7 @@ namespace IRC.Tests
                 if (_UseTabs) {
                     CloseTab(session, Session.Server);
                 } else {
-                    Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
+                    Menu menu = session.Ui(() => session.Views.GetRichTextBox(Session.Server).ContextMenu);
                     session.Click(menu, "Close");
                 }
                 Assert.Equal("QUIT :Bye now", session.Next());
@@ -59,7 +59,7 @@ namespace IRC.Tests
                 session.Send(":op!~o@h KICK #kicked me :out");
                 session.WaitFor(() => !session.Views.IsActive("#kicked¦localhost"));
                 foreach (string view in new string[] {"#kicked¦localhost", Chan}) {
-                    Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(view).ContextMenu);
+                    Menu menu = session.Ui(() => session.Views.GetRichTextBox(view).ContextMenu);
                     session.Click(menu, "Close");
                 }
                 Assert.Equal("PART #test :Closing window", session.Next());
@@ -74,7 +74,7 @@ namespace IRC.Tests
         public void ConsolePingShowsThePongAndDisconnectQuits()
         {
             using (Session session = new Session(true)) {
-                Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
+                Menu menu = session.Ui(() => session.Views.GetRichTextBox(Session.Server).ContextMenu);
                 session.Click(menu, "Ping");
                 string ping = session.Next();
                 // As a real server: the PING's one parameter comes back in a PONG, while a second

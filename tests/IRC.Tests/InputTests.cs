@@ -122,7 +122,7 @@ namespace IRC.Tests
         {
             using (Session session = new Session(true)) {
                 session.Join("#test", "@me bob", "t");
-                Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Chan).ContextMenu);
+                Menu menu = session.Ui(() => session.Views.GetRichTextBox(Chan).ContextMenu);
                 string[][] cases = {
                     new string[] {"Info", "Modes", "MODE #test"},
                     new string[] {"Info", "Topic", "TOPIC #test"},
@@ -141,7 +141,7 @@ namespace IRC.Tests
 
                 session.Send(":bob!~b@h PRIVMSG me :hi");
                 session.WaitFor(() => session.Views.CheckWindow("!bob¦localhost"));
-                Menu queryMenu = session.Ui(() => (Menu)session.Views.GetRichTextBox("!bob¦localhost").ContextMenu);
+                Menu queryMenu = session.Ui(() => session.Views.GetRichTextBox("!bob¦localhost").ContextMenu);
                 foreach (string command in new string[] {"Whois", "Who", "Whowas"}) {
                     session.Click(queryMenu, "Info", command);
                     Assert.Equal(command.ToUpper() + " bob", session.Next());

@@ -12,7 +12,7 @@ namespace IRC.Tests
 
         static void ClickViewMenu(Session _Session, string _Text)
         {
-            _Session.Click(_Session.Ui(() => (Menu)_Session.Form.Menu), "View", _Text);
+            _Session.Click(_Session.Ui(() => _Session.Form.Menu), "View", _Text);
         }
 
         static void AssertViewsKept(Session _Session)
@@ -56,7 +56,7 @@ namespace IRC.Tests
                 Assert.False(session.Ui(() => session.Form.toolStripContainer1.Visible));
                 AssertViewsKept(session);
                 Assert.Equal(" Server", session.Ui(() => session.Views.GetWindowText(Session.Server)));
-                Menu tabMenu = session.Ui(() => (Menu)session.Form.panel2.Controls[0].ContextMenu);
+                Menu tabMenu = session.Ui(() => session.Form.panel2.Controls[0].ContextMenu);
                 session.Click(tabMenu, "Close Tab");
                 Assert.Equal("PART #b :Closing window", session.Expect("PART"));
             }
@@ -67,7 +67,7 @@ namespace IRC.Tests
         {
             using (Session session = new Session(false)) {
                 session.Join("#a", "@me bob", "Topic A");
-                Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Session.Server).ContextMenu);
+                Menu menu = session.Ui(() => session.Views.GetRichTextBox(Session.Server).ContextMenu);
                 session.Click(menu, "Close");
                 Assert.Equal("QUIT :Leaving", session.Expect("QUIT"));
 

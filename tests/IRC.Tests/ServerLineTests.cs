@@ -26,7 +26,7 @@ namespace IRC.Tests
                 session.Send(":irc.test 352 me #Test ~bob bobhost irc.test bob H :0 Bob");
                 session.WaitFor(() => ((ChannelControl.User)session.Form.Channel(Chan).Users["bob"]).Host == "bobhost");
 
-                Menu menu = session.Ui(() => (Menu)session.Views.GetRichTextBox(Chan).ContextMenu);
+                Menu menu = session.Ui(() => session.Views.GetRichTextBox(Chan).ContextMenu);
                 Assert.True(session.Item(menu, "Moderate", "Only ops set Topic").Checked);
                 Assert.False(session.Item(menu, "Moderate", "Moderated").Checked);
                 session.Send(":bob!~bob@bobhost MODE #Test +m-t");
