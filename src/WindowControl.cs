@@ -2799,9 +2799,9 @@ namespace IRC
                     // with "#". The first word (nFirstPart 0) is not checked.
                     if (nFirstPart > 0 && nFirstPart < text.Length && nLastPart > 0 && nLastPart < text.Length && nLastPart > nFirstPart) {
 					
-                        string nText = text.Substring(nFirstPart, nLastPart-nFirstPart).Trim();
-                        if (nText.StartsWith("#")) {
-                            if (nText.IndexOf("\n") == -1) {
+                        string hoverText = text.Substring(nFirstPart, nLastPart-nFirstPart).Trim();
+                        if (hoverText.StartsWith("#")) {
+                            if (hoverText.IndexOf("\n") == -1) {
                                 rtbIndex.Cursor = Cursors.Hand;
                             } else {
                                 rtbIndex.Cursor = Cursors.Arrow;
